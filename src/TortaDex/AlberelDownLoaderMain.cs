@@ -1,0 +1,72 @@
+/*
+ * Runs a download script against a serial port and reports the script's outcome as the process
+ * exit code: 0 for success and -1 for failure. The constructor starts the script engine, and the
+ * engine's finished event ends the message loop that Main runs.
+ */
+using System;
+using System.Windows.Forms;
+
+namespace TortaDex
+{
+    public class 
+        AlberelDownLoaderMain
+    {
+
+        private string[] FConsoleArgs;
+        private static int FSuccess = 0;
+        private TScriptEngine FScriptEngine;
+
+        public AlberelDownLoaderMain(string[] args)
+        {
+            int fport = 3;
+            int baud = 19200;
+            string fscriptfilename = "DownloadScript.txt";
+
+            FConsoleArgs = args;
+
+            if (args.Length > 0) fscriptfilename = args[0]; // Script file name
+            // The port and baud rate are parsed outside the try, so a non-numeric value throws
+            // from the constructor rather than setting the failure code.
+            if (args.Length > 1) fport = Convert.ToInt32(args[1]);  // Port Number
+            if (args.Length > 2) baud = Convert.ToInt32(args[2]);  // The Baud rate
+            try
+            {
+                FScriptEngine = new TScriptEngine(fscriptfilename, fport, baud);
+                FScriptEngine.OnFinished += new ParamLessDelegate(FScriptEngine_OnFinished);
+                // Only the first command is issued here; the loop in Main keeps the process alive
+                // until the engine raises OnFinished.
+                FScriptEngine.DoNextCommand();
+                return;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+                FSuccess = -1;
+            }
+            // Reached only when starting the engine threw.
+            Application.Exit();
+        }
+
+        void FScriptEngine_OnFinished()
+        {
+            if (FScriptEngine.Success) FSuccess = 0;
+            else FSuccess = -1;
+            Application.Exit();
+        }
+
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            Console.WriteLine("Hello");
+            
+            AlberelDownLoaderMain loader = new AlberelDownLoaderMain(args);
+            // Runs a message loop with no form, which keeps the process alive until
+            // Application.Exit is called.
+            Application.Run();
+            // FSuccess is static, so Main can read the result set by the instance after the loop
+            // ends.
+            return FSuccess;
+        }
+    }
+}
