@@ -511,9 +511,26 @@ namespace SolreVan
                 SendString(s + "\r\n");
         }
 
+        /// <summary>
+        /// Sends raw bytes to the com port.
+        /// </summary>
+        /// <param name="data">The bytes to write.</param>
         public void SendData(byte[] data)
         {
-            throw new Exception("Not Implemented");
+            if (IsOpen)
+            {
+                uint BytesWritten;
+                Win32Com.WriteFile(FHandle, data, (uint)(data.Length), out BytesWritten, IntPtr.Zero);
+
+                if (OnTxDataDelegate != null)
+                {
+                    try
+                    {
+                        OnTxDataDelegate.Invoke(this, data);
+                    }
+                    catch { };
+                }
+            }
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace TortaDex
 			// Convert length
 			if(status == HexStatus.HEX_OK) 
 			{
-				if(lineBuf.Length < 12 || lineBuf[0] != ':') 
+				if(lineBuf.Length < 11 || lineBuf[0] != ':') 
 					status = HexStatus.HEX_RECORD_FORMAT_ERROR;
 				else 
 					length = AsciiHexU8(lineBuf.Substring(1, 2));

@@ -54,12 +54,16 @@ namespace TortaDex
 		uint FRetriesLeft;
 		Form FSyncForm;
 		/// <summary>
-		/// Load address handed to the loader when it is first created, so it must be set before the
-		/// first download.
+		/// Load address handed to the loader that each download creates, so it must be set before
+		/// that download.
 		/// </summary>
 		uint FAppBase = 0x120000;
 		public event ParamLessDelegate OnFinished; 
 		bool FexpectEcho = false;
+		/// <summary>
+		/// Resend attempts allowed to each download, set by ~Retry.
+		/// </summary>
+		int FErrorLimit = 10;
 
 		/********************************************************************/
 		public TScriptEngine(String ScriptFileName, Int32 CommPortNumber)
@@ -206,9 +210,9 @@ namespace TortaDex
 							} else
 								Result = false;
 
-							// When a fourth token is present, its numeric check alone sets the
-							// result and replaces the one made for the timeout token.
-							if(tokens.Length > 3) {
+							// When a fourth token is present, it must be numeric too; it
+							// cannot undo a failed check of the timeout token.
+							if(Result && tokens.Length > 3) {
 								try {
 									Convert.ToInt32(tokens[3]);
 									Result = true;
@@ -364,13 +368,13 @@ namespace TortaDex
 									FCommPort.OnRxLineEvent -= 
 										new TOnRxLineDelegate(
 										FCommPort_OnRxLineEvent);
-									// The loader is built only once; later downloads reuse it with
-									// its first file and base address.
-									if(FLoader == null)
-										FLoader = new TTortaDex(new FileStream(
+									// Each download builds its loader from its own file and the
+									// base address then in force.
+									FLoader = new TTortaDex(new FileStream(
 											tokens[1], FileMode.Open, FileAccess.Read),
 											FCommPort, FAppBase);
 									FLoader.ExpectEcho = FexpectEcho;
+									FLoader.ErrorLimit = FErrorLimit;
 
 									if(tokens.Length > 2 && 
 										(String.Compare(tokens[2], 
@@ -432,6 +436,11 @@ namespace TortaDex
 
 								case TCommandIds.scExpectEcho:
 									FexpectEcho = true;
+									DoNextCommand();
+									break;
+
+								case TCommandIds.scRetry:
+									FErrorLimit = Convert.ToInt32(tokens[1]);
 									DoNextCommand();
 									break;
 
@@ -499,6 +508,7 @@ namespace TortaDex
 			switch(FCurrentCommandId)
 			{
 				case TCommandIds.scDelay:
+				case TCommandIds.scDlcon:
 					DoNextCommand();
 					break;
 
