@@ -171,51 +171,53 @@ int WriteFile(intptr_t h, const uint8_t *buf, uint32_t n, uint32_t *written, voi
     return 1;
 }
 
-int GetCommState(intptr_t h, DCB *dcb)
+/* ByteSize 5 to 8, and Parity 0 none, 1 odd, 2 even, 3 mark, 4 space */
+static const tcflag_t sizes[] = {CS5, CS6, CS7, CS8};
+static const tcflag_t parities[] = {0, PARENB | PARODD, PARENB, PARENB | CMSPAR | PARODD,
+                                    PARENB | CMSPAR};
+
+/* The descriptor of a handle, with its termios read; -1 when either fails */
+static int handle_termios(intptr_t h, struct termios *tio)
 {
     int fd = handle_fd(h);
+    if (fd >= 0 && tcgetattr(fd, tio) < 0) {
+        errno = ERROR_INVALID_HANDLE;
+        return -1;
+    }
+    return fd;
+}
+
+int GetCommState(intptr_t h, DCB *dcb)
+{
     struct termios tio;
     size_t i;
 
-    if (fd < 0)
+    if (handle_termios(h, &tio) < 0)
         return 0;
-    if (tcgetattr(fd, &tio) < 0)
-        return fail(ERROR_INVALID_HANDLE);
     dcb->DCBlength = sizeof(DCB);
     dcb->BaudRate = 0;
     for (i = 0; i < RATE_COUNT; i++)
         if (rates[i].speed == cfgetospeed(&tio))
             dcb->BaudRate = rates[i].rate;
-    switch (tio.c_cflag & CSIZE) {
-    case CS5: dcb->ByteSize = 5; break;
-    case CS6: dcb->ByteSize = 6; break;
-    case CS7: dcb->ByteSize = 7; break;
-    default: dcb->ByteSize = 8; break;
-    }
-    /* 0 none, 1 odd, 2 even, 3 mark, 4 space */
-    if (!(tio.c_cflag & PARENB))
-        dcb->Parity = 0;
-    else if (tio.c_cflag & CMSPAR)
-        dcb->Parity = (tio.c_cflag & PARODD) ? 3 : 4;
-    else
-        dcb->Parity = (tio.c_cflag & PARODD) ? 1 : 2;
+    for (i = 0; i < 4; i++)
+        if (sizes[i] == (tio.c_cflag & CSIZE))
+            dcb->ByteSize = (uint8_t)(5 + i);
+    dcb->Parity = 0;
+    for (i = 0; i < 5; i++)
+        if (parities[i] == (tio.c_cflag & (PARENB | PARODD | CMSPAR)))
+            dcb->Parity = (uint8_t)i;
     dcb->StopBits = (tio.c_cflag & CSTOPB) ? 2 : 0;
     return 1;
 }
 
 int SetCommState(intptr_t h, DCB *dcb)
 {
-    static const tcflag_t sizes[] = {CS5, CS6, CS7, CS8};
-    static const tcflag_t parities[] = {0, PARENB | PARODD, PARENB, PARENB | CMSPAR | PARODD,
-                                        PARENB | CMSPAR};
-    int fd = handle_fd(h);
     struct termios tio;
+    int fd = handle_termios(h, &tio);
     size_t i;
 
     if (fd < 0)
         return 0;
-    if (tcgetattr(fd, &tio) < 0)
-        return fail(ERROR_INVALID_HANDLE);
     for (i = 0; i < RATE_COUNT && rates[i].rate != dcb->BaudRate; i++)
         ;
     /* termios has no one and a half stop bits */

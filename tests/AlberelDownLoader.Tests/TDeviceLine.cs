@@ -112,6 +112,9 @@ namespace AlberelDownLoader.Tests
                     p.WaitForExit();
                 }
             Directory.Delete(Folder, true);
+            // A killed socat leaves its links behind
+            File.Delete(UnitEnd);
+            File.Delete(Path.Combine(PortFolder, "COM" + Port));
         }
     }
 }
