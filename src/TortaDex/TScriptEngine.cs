@@ -362,17 +362,17 @@ namespace TortaDex
 									break;
 
 								case TCommandIds.scDownload:
-									// The engine's line handler is removed so that only the loader
-									// sees replies during the download; FLoader_OnFinishedEvent
-									// adds it back.
-									FCommPort.OnRxLineEvent -= 
-										new TOnRxLineDelegate(
-										FCommPort_OnRxLineEvent);
 									// Each download builds its loader from its own file and the
 									// base address then in force.
 									FLoader = new TTortaDex(new FileStream(
 											tokens[1], FileMode.Open, FileAccess.Read),
 											FCommPort, FAppBase);
+									// Once the loader is built, the engine's line handler is
+									// removed so that only the loader sees replies during the
+									// download; FLoader_OnFinishedEvent adds it back.
+									FCommPort.OnRxLineEvent -= 
+										new TOnRxLineDelegate(
+										FCommPort_OnRxLineEvent);
 									FLoader.ExpectEcho = FexpectEcho;
 									FLoader.ErrorLimit = FErrorLimit;
 

@@ -112,11 +112,15 @@ namespace AlberelDownLoader.Tests
         [Fact]
         public void ResumeOnErrorGoesOnAndCancelOnErrorEnds()
         {
-            using (TDeviceLine line = new TDeviceLine())
+            using (TDeviceLine line = new TDeviceLine().StartUnit())
             {
                 Assert.Equal(Failed, line.Run("~ResumeOnError", "~TestExist missing.hex", "~Message resumed",
+                    "~Download missing.hex", "hello there", "~WaitForMsg 2000 hello",
                     "~CancelOnError", "~TestExist missing.hex", "~Message not reached"));
                 Assert.Contains(" resumed", line.Output);
+                // A download that could not start leaves the engine hearing the unit
+                Assert.Contains("Recieved: hello in hello there", line.Output);
+                Assert.DoesNotContain("Timed out", line.Output);
                 Assert.DoesNotContain("not reached", line.Output);
             }
         }
