@@ -211,8 +211,7 @@ namespace SolreVan
                 portDcb.init((FCommSettings.parity == Parity.odd || FCommSettings.parity == Parity.even),
                              false, false, 0,false, true, false, false, 0);	// initialize and set for parity
                 portDcb.BaudRate = FCommSettings.baudRate;
-                // Fixed at 8 regardless of the dataBits setting.
-                portDcb.ByteSize = 8;
+                portDcb.ByteSize = (byte)FCommSettings.dataBits;
                 portDcb.Parity = (byte)FCommSettings.parity;
                 portDcb.StopBits = (byte)FCommSettings.stopBits;
 
@@ -290,8 +289,12 @@ namespace SolreVan
             if (!Win32Com.ReadFile(FHandle, FInBuf, (uint)(FInBuf.Length-1), out dwBytesRead, IntPtr.Zero))
             {
                 // Closing first stops the timer, so a failing port is not polled again while the
-                // exception propagates.
+                // exception propagates. The timer thread drops what is thrown, so clients hear of
+                // it through the receive-exception event.
                 this.Close();
+                if (OnRxExceptionDelegate != null)
+                    OnRxExceptionDelegate.Invoke(this,
+                        new CommPortException(new Exception("Read error: " + ToString())));
                 throw new Exception("Read error: " + ToString()); // well its better than just sitting there
             }
 
@@ -406,20 +409,36 @@ namespace SolreVan
                 FHandle = Win32Com.CreateFile(PortName,
                     Win32Com.GENERIC_READ | Win32Com.GENERIC_WRITE, 0, IntPtr.Zero, Win32Com.OPEN_EXISTING,
                     Win32Com.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
-
-                // Must follow CreateFile, because SetupCommState does nothing while the handle is
-                // zero.
-                SetupCommState();
-                Threading.Thread.Sleep(50);
-                // Asks the driver for queues that match the managed buffer sizes: 24 KB in and 8
-                // KB out.
-                if (!Win32Com.SetupComm(FHandle, (uint)FInBufSize, (uint)FOutBufSize)) // setup internal buffers to match sizes
+                // A failed create, e.g. another program took the port after the probe, leaves
+                // the port closed.
+                if (FHandle == (IntPtr)Win32Com.INVALID_HANDLE_VALUE)
                 {
-                    throw new Exception("Bad queue settings");
+                    FHandle = IntPtr.Zero;
+                    throw new CommPortException("Port: " + port.ToString() + " not available");
                 }
-                // Discards any bytes left over from before opening, so the first poll sees only
-                // new traffic.
-                Win32Com.PurgeComm(FHandle, Win32Com.PURGE_RXCLEAR | Win32Com.PURGE_TXCLEAR | Win32Com.PURGE_RXABORT | Win32Com.PURGE_TXABORT); // Clear all buffers and aborts
+
+                try
+                {
+                    // Must follow CreateFile, because SetupCommState does nothing while the handle is
+                    // zero.
+                    SetupCommState();
+                    Threading.Thread.Sleep(50);
+                    // Asks the driver for queues that match the managed buffer sizes: 24 KB in and 8
+                    // KB out.
+                    if (!Win32Com.SetupComm(FHandle, (uint)FInBufSize, (uint)FOutBufSize)) // setup internal buffers to match sizes
+                    {
+                        throw new Exception("Bad queue settings");
+                    }
+                    // Discards any bytes left over from before opening, so the first poll sees only
+                    // new traffic.
+                    Win32Com.PurgeComm(FHandle, Win32Com.PURGE_RXCLEAR | Win32Com.PURGE_TXCLEAR | Win32Com.PURGE_RXABORT | Win32Com.PURGE_TXABORT); // Clear all buffers and aborts
+                }
+                catch
+                {
+                    // A port that could not be set up is released, so the next Open starts afresh.
+                    Close();
+                    throw;
+                }
             }
             else
                 SetupCommState();
@@ -439,7 +458,10 @@ namespace SolreVan
         public void Open(int Port, int Baud)
         {
             // These changes go into the stored settings, so a later Open() without arguments
-            // reuses them. If the port is already open, Open applies them to the live handle.
+            // reuses them. If the same port is already open, Open applies them to the live
+            // handle; another port number first closes the one that is open.
+            if (IsOpen && FCommSettings.port != Port)
+                Close();
             FCommSettings.port = Port;
             FCommSettings.baudRate = Baud;
             Open();

@@ -91,8 +91,10 @@ namespace SolreVan
             set
             {
                 FBinaryMode = value;
+                // With no port attached, the CommPort setter subscribes by this mode later.
+                if (FCommPort == null) return;
                 // Both receive handlers are removed first, whichever was attached, so switching
-                // modes never leaves both subscribed. This needs a non-null CommPort.
+                // modes never leaves both subscribed.
                 FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.CommPort_OnRxTxLine);
                 FCommPort.OnRxDataEvent -= new TOnRxDataDelegate(this.CommPort_OnRxDataEvent);
                 if (FBinaryMode)
@@ -171,8 +173,9 @@ namespace SolreVan
             {
                 if (value)
                 {
-                    // Internal_StartLogging runs before FLogging is set, so its own Logging check
-                    // sees the previous state and returns early when a log is already active.
+                    // Internal_StartLogging runs before FLogging is set, so its own FLogging check
+                    // sees the previous state and returns early when a log is already open, paused
+                    // or not.
                     Internal_StartLogging();
 
                     FLogging = true;
@@ -207,7 +210,7 @@ namespace SolreVan
 
         private void Internal_StartLogging()
         {
-            if (Logging) return;
+            if (FLogging) return;
 
             // Fills in LogFileName if it is unset, and moves it to a free name before the file is
             // created.
@@ -224,9 +227,11 @@ namespace SolreVan
 
         private void Internal_StopLogging()
         {
-            if (!Logging) return;
+            // A paused log is open too, and is closed as well.
+            if (!FLogging) return;
 
-            if (BinaryMode)
+            // The writer that is open is closed, whatever the mode has been switched to since.
+            if (FBinaryFileWriter != null)
             {
                 try
                 {

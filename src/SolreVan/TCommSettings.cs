@@ -29,8 +29,7 @@ namespace SolreVan
         /// </summary>
         public Parity    parity    = Parity.none;
         /// <summary>
-        /// The port opener always sets ByteSize to 8, so this field is stored and serialized but
-        /// never applied to the port.
+        /// The port opener writes this value into the DCB's ByteSize.
         /// </summary>
         public int dataBits  = 8;
         public StopBits  stopBits  = StopBits.one;

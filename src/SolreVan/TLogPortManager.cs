@@ -80,6 +80,8 @@ namespace SolreVan
 		/// </summary>
 		public void QueryAndPopulateFields()
 		{
+			// Removed first, so a handler still attached from an earlier query is not added twice
+			FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(CommPort_OnRxLine);
 			FCommPort.OnRxLineEvent += new TOnRxLineDelegate(CommPort_OnRxLine);
 			FState = ProcessState.psQueryID;
 			FTimer.Enabled = true;
@@ -342,9 +344,11 @@ namespace SolreVan
 			switch (AEvent) 
 			{
 				case AutoBaudEvent.abEventStart :
+					FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(CommPort_OnRxLine);
 					FCommPort.OnRxLineEvent += new TOnRxLineDelegate(CommPort_OnRxLine);
 					FState = ProcessState.psAutoBaud;
 					FBaudRateIndex = -1;
+					FRetry = 0;
 					FTimer.Enabled = true;
 					SendPSLIQRID();
 					break;

@@ -14,6 +14,10 @@ namespace TortaDex
 
         private string[] FConsoleArgs;
         private static int FSuccess = 0;
+        /// <summary>
+        /// Set once the run has ended, so that Main starts no loop that no Exit would end.
+        /// </summary>
+        private static bool FFinished = false;
         private TScriptEngine FScriptEngine;
 
         public AlberelDownLoaderMain(string[] args)
@@ -44,6 +48,7 @@ namespace TortaDex
                 FSuccess = -1;
             }
             // Reached only when starting the engine threw.
+            FFinished = true;
             Application.Exit();
         }
 
@@ -51,6 +56,7 @@ namespace TortaDex
         {
             if (FScriptEngine.Success) FSuccess = 0;
             else FSuccess = -1;
+            FFinished = true;
             Application.Exit();
         }
 
@@ -62,8 +68,9 @@ namespace TortaDex
             
             AlberelDownLoaderMain loader = new AlberelDownLoaderMain(args);
             // Runs a message loop with no form, which keeps the process alive until
-            // Application.Exit is called.
-            Application.Run();
+            // Application.Exit is called; an Exit called before the loop starts would be lost.
+            if (!FFinished)
+                Application.Run();
             // FSuccess is static, so Main can read the result set by the instance after the loop
             // ends.
             return FSuccess;

@@ -97,8 +97,20 @@ namespace TortaDex
 			FCommandQueue = new Queue();
 			// The whole script is read and checked before any command runs, so a bad line fails
 			// construction instead of stopping a half-done flash.
-			LoadQueue();
-			FScriptFile.Close();
+			try
+			{
+				LoadQueue();
+			}
+			catch
+			{
+				// A rejected script gives the port back
+				FCommPort.Close();
+				throw;
+			}
+			finally
+			{
+				FScriptFile.Close();
+			}
 
 			// 1000 ms is only the starting interval; delay, wait and download commands overwrite
 			// it, and with AutoReset false each start fires once.
@@ -472,6 +484,8 @@ namespace TortaDex
 			else
 			{
 				FSuccess = Success;
+				// The run is over, so no pending time-out may finish it again
+				FTimer.Enabled = false;
 				if(FCommPort != null)
 					FCommPort.Close();
 				if(OnFinished!= null)

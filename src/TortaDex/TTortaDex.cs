@@ -113,8 +113,9 @@ namespace TortaDex {
 			}
 			catch (Exception e) 
 			{
+				// Nothing is in flight to resend, so the download ends here
 				Console.WriteLine(e.Message);
-				ProcessEvent(TLoaderEvent.leFailure);
+				ProcessEvent(TLoaderEvent.leCancel);
 			}
 
 		}
@@ -257,6 +258,9 @@ namespace TortaDex {
 				case TSendState.ssIdle:
 				case TSendState.ssFullSpeed:
 					string line = FInputReader.ReadLine();
+					// Blank lines hold no record
+					while (line != null && line.Length == 0)
+						line = FInputReader.ReadLine();
 
 					// Process the records in raw hex format
 					if (line != null) 
@@ -342,6 +346,8 @@ namespace TortaDex {
 
 		private void RaiseFinished() 
 		{
+			// A finished loader no longer hears the port
+			FCommPort.OnRxLineEvent -= new SolreVan.TOnRxLineDelegate(FCommPort_OnRxLineEvent);
 			if (OnFinishedEvent != null) 
 			{
 				try 
@@ -370,7 +376,16 @@ namespace TortaDex {
 				case TLoaderEvent.leSuccess:
 					FEchoCount = 0;
 					FLinesSentQueue.Dequeue();
-					SendLine();
+					try
+					{
+						SendLine();
+					}
+					catch (Exception e)
+					{
+						// A record that cannot be read ends the download, as in Run
+						Console.WriteLine(e.Message);
+						ProcessEvent(TLoaderEvent.leCancel);
+					}
 					break;
 				case TLoaderEvent.leFailure:
 					if (ExpectEcho && FEchoCount == 0)

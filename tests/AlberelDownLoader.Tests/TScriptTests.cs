@@ -114,12 +114,18 @@ namespace AlberelDownLoader.Tests
         {
             using (TDeviceLine line = new TDeviceLine().StartUnit())
             {
+                // A record cut short, as the first line and after an acknowledged one
+                File.WriteAllLines(Path.Combine(line.Folder, "Short.hex"), new string[] {":1000000000"});
+                File.WriteAllLines(Path.Combine(line.Folder, "Cut.hex"), new string[] {":020000040012E8", ":1000000000", ":00000001FF"});
                 Assert.Equal(Failed, line.Run("~ResumeOnError", "~TestExist missing.hex", "~Message resumed",
                     "~Download missing.hex", "hello there", "~WaitForMsg 2000 hello",
+                    "~Download Short.hex", "~Download Cut.hex", "hello again", "~WaitForMsg 2000 again",
                     "~CancelOnError", "~TestExist missing.hex", "~Message not reached"));
                 Assert.Contains(" resumed", line.Output);
-                // A download that could not start leaves the engine hearing the unit
+                // A download that could not start or go on leaves the engine hearing the unit
                 Assert.Contains("Recieved: hello in hello there", line.Output);
+                Assert.Equal(2, Count(line.Output, "Download failed:"));
+                Assert.Contains("Recieved: again in hello again", line.Output);
                 Assert.DoesNotContain("Timed out", line.Output);
                 Assert.DoesNotContain("not reached", line.Output);
             }
@@ -166,7 +172,7 @@ namespace AlberelDownLoader.Tests
             {
                 // The same addresses as Example.hex, other bytes
                 File.WriteAllLines(Path.Combine(line.Folder, "Second.hex"), new string[] {
-                    ":020000040012E8",
+                    ":020000040012E8", "",
                     ":18000000606162636465666768696A6B6C6D6E6F7071727374757677D4",
                     ":1800180078797A7B7C7D7E7F808182838485868788898A8B8C8D8E8F7C",
                     ":00000001FF"});
@@ -197,7 +203,60 @@ namespace AlberelDownLoader.Tests
                 Assert.Equal(Failed, line.Run("~Download Example.hex", "~VerifyChecksum", "~Message not reached"));
                 Assert.Contains(" != 7E858C93", line.Output);
                 Assert.DoesNotContain("not reached", line.Output);
+                // The run ends once, though the checksum's time-out passes after it
+                int finishes;
+                RunEngine(line, 6000, null, out finishes, "~Download Example.hex", "~VerifyChecksum");
+                Assert.Equal(1, finishes);
             }
+        }
+
+        /// <summary>
+        /// The message loop that in-process runs share, as Mono ends only the first loop thread.
+        /// </summary>
+        private static readonly Form FLoopForm = StartLoop();
+
+        private static Form StartLoop()
+        {
+            Form loopForm = null;
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread loop = new Thread(() =>
+            {
+                loopForm = new Form();
+                IntPtr handle = loopForm.Handle;
+                ready.Set();
+                Application.Run();
+            });
+            loop.IsBackground = true;
+            loop.SetApartmentState(ApartmentState.STA);
+            loop.Start();
+            ready.WaitOne();
+            return loopForm;
+        }
+
+        /// <summary>
+        /// Runs the engine in this process on a message loop, as the program does, until linger ms
+        /// after its first OnFinished; started sees the engine after its first command.
+        /// </summary>
+        private static TScriptEngine RunEngine(TDeviceLine line, int linger, Action<TScriptEngine> started,
+            out int finishes, params string[] script)
+        {
+            string file = Path.Combine(line.Folder, "script.txt");
+            File.WriteAllLines(file, script);
+            TScriptEngine engine = null;
+            int count = 0;
+            FLoopForm.Invoke(new MethodInvoker(() =>
+            {
+                engine = new TScriptEngine(file, line.Port);
+                engine.OnFinished += () => count++;
+                engine.DoNextCommand();
+                if (started != null)
+                    started(engine);
+            }));
+            TDeviceLine.WaitFor(() => count > 0, 30000);
+            Assert.True(count > 0, "The run did not finish");
+            Thread.Sleep(linger);
+            finishes = count;
+            return engine;
         }
 
         [Fact]
@@ -205,37 +264,18 @@ namespace AlberelDownLoader.Tests
         {
             using (TDeviceLine line = new TDeviceLine())
             {
-                string script = Path.Combine(line.Folder, "script.txt");
-                File.WriteAllLines(script, new string[] {"~Dlcon x", "~Message after"});
                 double interval = 0;
-                bool success = false;
-                Exception error = null;
-                // The engine runs on a thread with a message loop, as in the program
-                Thread loop = new Thread(() =>
+                int finishes;
+                TScriptEngine engine = RunEngine(line, 1, started =>
                 {
-                    try
-                    {
-                        TScriptEngine engine = new TScriptEngine(script, line.Port);
-                        engine.OnFinished += () => { success = engine.Success; Application.ExitThread(); };
-                        engine.DoNextCommand();
-                        // The 300 s wait, cut short: a new interval restarts the running timer
-                        System.Timers.Timer timer = (System.Timers.Timer)typeof(TScriptEngine)
-                            .GetField("FTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
-                        interval = timer.Interval;
-                        timer.Interval = 200;
-                        Application.Run();
-                    }
-                    catch (Exception e)
-                    {
-                        error = e;
-                    }
-                });
-                loop.SetApartmentState(ApartmentState.STA);
-                loop.Start();
-                Assert.True(loop.Join(20000), "The run did not go on after ~Dlcon");
-                Assert.Null(error);
+                    // The 300 s wait, cut short: a new interval restarts the running timer
+                    System.Timers.Timer timer = (System.Timers.Timer)typeof(TScriptEngine)
+                        .GetField("FTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(started);
+                    interval = timer.Interval;
+                    timer.Interval = 200;
+                }, out finishes, "~Dlcon x", "~Message after");
                 Assert.Equal(300000, interval);
-                Assert.True(success);
+                Assert.True(engine.Success);
             }
         }
     }

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -73,6 +74,40 @@ namespace AlberelDownLoader.Tests
                 Assert.Equal(data, received);
             }
         }
+
+        [Fact]
+        public void OpenWithAnotherPortMovesToIt()
+        {
+            using (TDeviceLine first = new TDeviceLine())
+            using (TDeviceLine second = new TDeviceLine())
+            {
+                TComPortDotNet port = new TComPortDotNet(first.Port, 19200, new TDirectInvoke());
+                port.Open();
+                port.Open(second.Port, 9600);
+                PortStatus firstStatus = CommUtils.IsPortAvailable(first.Port);
+                Process stty = Process.Start(new ProcessStartInfo("stty", "-F " + Path.Combine(TDeviceLine.PortFolder, "COM" + second.Port) + " speed")
+                    { UseShellExecute = false, RedirectStandardOutput = true });
+                string secondSpeed = stty.StandardOutput.ReadToEnd().Trim();
+                port.Close();
+                Assert.Equal(PortStatus.available, firstStatus);
+                Assert.Equal("9600", secondSpeed);
+            }
+        }
+
+        [Fact]
+        public void ReadFailureClosesAndRaisesOnRxException()
+        {
+            TDeviceLine line = new TDeviceLine();
+            TComPortDotNet port = new TComPortDotNet(line.Port, 19200, new TDirectInvoke());
+            Exception error = null;
+            port.OnRxExceptionEvent += (sender, e) => error = e;
+            port.Open();
+            // The line goes away under the open port
+            line.Dispose();
+            TDeviceLine.WaitFor(() => error != null, 5000);
+            Assert.IsType<CommPortException>(error);
+            Assert.False(port.IsOpen);
+        }
     }
 
     public class TComPortLoggerTests
@@ -122,6 +157,38 @@ namespace AlberelDownLoader.Tests
                 logger.StopLogging();
                 port.Close();
                 Assert.Equal(new byte[] {0x41, 0x00, 0xFE, 0x0D, 0x0A}, File.ReadAllBytes(logger.LogFileName));
+            }
+        }
+
+        [Fact]
+        public void PausedOrSwitchedLogKeepsItsLinesOnRestartAndStop()
+        {
+            using (TDeviceLine line = new TDeviceLine())
+            {
+                TComPortLogger logger = new TComPortLogger(new TComPortDotNet(line.Port, 19200, new TDirectInvoke()));
+                string[] names = new string[3];
+                for (int i = 0; i < 3; i++)
+                    names[i] = Path.Combine(line.Folder, "log" + i + ".log");
+                // Started again while paused: the open log goes on
+                logger.StartLogging(names[0]);
+                logger.InsertMessage("One");
+                logger.Pause();
+                logger.StartLogging();
+                logger.Resume();
+                logger.StopLogging();
+                Assert.Equal(names[0], logger.LogFileName);
+                // Stopped while paused
+                logger.StartLogging(names[1]);
+                logger.InsertMessage("Two");
+                logger.Pause();
+                logger.StopLogging();
+                logger.Resume();
+                // Stopped after a switch to binary mode
+                logger.StartLogging(names[2]);
+                logger.InsertMessage("Three");
+                logger.BinaryMode = true;
+                logger.StopLogging();
+                Assert.Equal(new string[] {"One", "Two", "Three"}, Array.ConvertAll(names, name => File.ReadAllText(name).Trim()));
             }
         }
     }
