@@ -292,10 +292,10 @@ namespace SolreVan
                 // exception propagates. The timer thread drops what is thrown, so clients hear of
                 // it through the receive-exception event.
                 this.Close();
+                Exception error = new Exception("Read error: " + ToString()); // well its better than just sitting there
                 if (OnRxExceptionDelegate != null)
-                    OnRxExceptionDelegate.Invoke(this,
-                        new CommPortException(new Exception("Read error: " + ToString())));
-                throw new Exception("Read error: " + ToString()); // well its better than just sitting there
+                    OnRxExceptionDelegate.Invoke(this, new CommPortException(error));
+                throw error;
             }
 
             // Copies only the bytes read, so handlers get an array of exactly dwBytesRead bytes,

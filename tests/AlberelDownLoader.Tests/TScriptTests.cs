@@ -204,9 +204,7 @@ namespace AlberelDownLoader.Tests
                 Assert.Contains(" != 7E858C93", line.Output);
                 Assert.DoesNotContain("not reached", line.Output);
                 // The run ends once, though the checksum's time-out passes after it
-                int finishes;
-                RunEngine(line, 6000, null, out finishes, "~Download Example.hex", "~VerifyChecksum");
-                Assert.Equal(1, finishes);
+                Assert.Equal(1, RunEngine(line, 6000, null, "~Download Example.hex", "~VerifyChecksum"));
             }
         }
 
@@ -235,18 +233,17 @@ namespace AlberelDownLoader.Tests
 
         /// <summary>
         /// Runs the engine in this process on a message loop, as the program does, until linger ms
-        /// after its first OnFinished; started sees the engine after its first command.
+        /// after its first OnFinished; started sees the engine after its first command. Returns how
+        /// often OnFinished was raised by then.
         /// </summary>
-        private static TScriptEngine RunEngine(TDeviceLine line, int linger, Action<TScriptEngine> started,
-            out int finishes, params string[] script)
+        private static int RunEngine(TDeviceLine line, int linger, Action<TScriptEngine> started, params string[] script)
         {
             string file = Path.Combine(line.Folder, "script.txt");
             File.WriteAllLines(file, script);
-            TScriptEngine engine = null;
             int count = 0;
             FLoopForm.Invoke(new MethodInvoker(() =>
             {
-                engine = new TScriptEngine(file, line.Port);
+                TScriptEngine engine = new TScriptEngine(file, line.Port);
                 engine.OnFinished += () => count++;
                 engine.DoNextCommand();
                 if (started != null)
@@ -255,8 +252,7 @@ namespace AlberelDownLoader.Tests
             TDeviceLine.WaitFor(() => count > 0, 30000);
             Assert.True(count > 0, "The run did not finish");
             Thread.Sleep(linger);
-            finishes = count;
-            return engine;
+            return count;
         }
 
         [Fact]
@@ -265,15 +261,16 @@ namespace AlberelDownLoader.Tests
             using (TDeviceLine line = new TDeviceLine())
             {
                 double interval = 0;
-                int finishes;
-                TScriptEngine engine = RunEngine(line, 1, started =>
+                TScriptEngine engine = null;
+                RunEngine(line, 1, started =>
                 {
+                    engine = started;
                     // The 300 s wait, cut short: a new interval restarts the running timer
                     System.Timers.Timer timer = (System.Timers.Timer)typeof(TScriptEngine)
                         .GetField("FTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(started);
                     interval = timer.Interval;
                     timer.Interval = 200;
-                }, out finishes, "~Dlcon x", "~Message after");
+                }, "~Dlcon x", "~Message after");
                 Assert.Equal(300000, interval);
                 Assert.True(engine.Success);
             }
