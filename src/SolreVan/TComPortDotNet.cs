@@ -237,7 +237,7 @@ namespace SolreVan
                         // baud, 10000/19200 is about 0.52, plus 1 gives 1.52, floored to 1 ms per
                         // byte, on top of the 10 ms constant below.
                         pTimeouts.WriteTotalTimeoutMultiplier = (uint)System.Math.Floor((1.0 / FCommSettings.baudRate) * 10 * 1000 + 1); // Time for 1 char in ms + 1 to avoid 0
-                        pTimeouts.WriteTotalTimeoutConstant = (uint)10; // 10 ms
+                        pTimeouts.WriteTotalTimeoutConstant = 10; // 10 ms
 
                         if (!Win32Com.SetCommTimeouts(FHandle, ref pTimeouts)) // set timeouts
                             throw new Exception("SetCommTimeouts failed. Errno: " +
@@ -283,7 +283,6 @@ namespace SolreVan
             // A tick that lands after Close does nothing.
             if (!IsOpen) return;
 
-            dwBytesRead = 0;
             // Reads at most one byte less than the 24 KB buffer. With the timeouts set above, this
             // returns immediately.
             if (!Win32Com.ReadFile(FHandle, FInBuf, (uint)(FInBuf.Length-1), out dwBytesRead, IntPtr.Zero))
@@ -300,8 +299,8 @@ namespace SolreVan
 
             // Copies only the bytes read, so handlers get an array of exactly dwBytesRead bytes,
             // which may be empty.
-            tmpCharBuf = new byte[(long)dwBytesRead];
-            for (i = 0; i < (long)dwBytesRead; i++)
+            tmpCharBuf = new byte[dwBytesRead];
+            for (i = 0; i < dwBytesRead; i++)
                 tmpCharBuf[i] = FInBuf[i];
 
             if (FOnRxDataDelegate != null)
@@ -324,7 +323,7 @@ namespace SolreVan
             if (OnRxLineDelegate != null)
             {
                 i = 0;
-                while (i < (long)dwBytesRead)
+                while (i < dwBytesRead)
                 {
                     c = (char)tmpCharBuf[i++];
                     // Either CR or LF ends a line.
@@ -333,7 +332,7 @@ namespace SolreVan
                         // A CR LF or LF CR pair within the same read counts as one terminator. For
                         // the bytes A B CR LF C, the pair is consumed together, "AB" is raised,
                         // and "C" waits in the queue for the next read.
-                        if (i < (long)dwBytesRead)  // Handle LF right after CR or CR right after LF
+                        if (i < dwBytesRead)  // Handle LF right after CR or CR right after LF
                         {
                             c = (char)tmpCharBuf[i];
                             if ((c == '\r') || (c == '\n'))
@@ -362,15 +361,13 @@ namespace SolreVan
                         // Control characters are shifted into the printable range rather than
                         // dropped, so a tab (9) becomes ')' (41), and DEL (127) becomes '~'. Bytes
                         // above 127 are appended unchanged.
-                        if ((int)c == 127) c = '~'; // del, Stop(del) response from device
-                        else if ((int)c < 32) c = (char)((int)c + 32);
+                        if (c == 127) c = '~'; // del, Stop(del) response from device
+                        else if (c < 32) c = (char)(c + 32);
 
                         FRXStringQueue.Append(c); // Now we got a ASCII char which is not CR or LF append this to the out coming FRXStringQueue
                     }
                 }
             }
-
-            tmpCharBuf = null;
         }
 
         private void FReadTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
@@ -378,7 +375,7 @@ namespace SolreVan
             // Elapsed fires on a thread-pool thread. Invoke blocks that thread until PollForData
             // has run on the synchronizing object's thread, so event handlers can touch UI objects
             // directly.
-            FAsyncInvokeObject.Invoke(new ParamlessDelegate(PollForData), null); // Invoke the Polling on the windows thread
+            FAsyncInvokeObject.Invoke(new TParamlessDelegate(PollForData), null); // Invoke the Polling on the windows thread
         }
 
         /// <summary>
@@ -473,9 +470,6 @@ namespace SolreVan
         /// </summary>
         public void Close()
         {
-            // Keeps a copy of the handle for the retries below.
-            IntPtr TmpHandle = FHandle;
-
             FReadTimer.Enabled = false;
             if (FHandle != IntPtr.Zero)
                 if (!Win32Com.CloseHandle(FHandle)) // It is very (too) important that this method kills the port else all hell breaks loose
@@ -484,7 +478,7 @@ namespace SolreVan
                         System.Runtime.InteropServices.Marshal.GetLastWin32Error().ToString() + ": " + new Win32Exception().Message);
                     // Retries up to five more times, stopping at the first success.
                     for (int n = 0; n < 5; n++) // Try 5 times
-                        if (Win32Com.CloseHandle(TmpHandle))
+                        if (Win32Com.CloseHandle(FHandle))
                             break;
                 }
             // The handle is cleared whether or not CloseHandle succeeded, so IsOpen reports false
@@ -561,7 +555,7 @@ namespace SolreVan
         /// </summary>
         public ICommSettings Settings
         {
-            get { return (ICommSettings)FCommSettings; }
+            get { return FCommSettings; }
             set
             {
                 // A null value is ignored and the current settings are kept.
@@ -586,8 +580,5 @@ namespace SolreVan
             // alternate name.
             return CommUtils.PortName(FCommSettings.port);
         }
-
-
-        private delegate void ParamlessDelegate();
     }
 }

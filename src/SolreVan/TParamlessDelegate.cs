@@ -1,7 +1,7 @@
 namespace SolreVan
 {
     /************************************************************************/
-    /* TParamLessDelegate  */
+    /* TParamlessDelegate  */
     /************************************************************************/
     public delegate	void	TParamlessDelegate();
 }
