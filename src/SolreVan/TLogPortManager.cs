@@ -72,11 +72,11 @@ namespace SolreVan
 
 		/// <summary>
 		///  This method will query the device for a RID and populate
-		///  this TManagedLogPort with the response
+		///  this TLogPortManager with the response
 		///  model	
 		///	 serialNumber	
 		///	 firmWareVersion	
-		///	 cpuVersion
+		///	 bootloaderVersion
 		/// </summary>
 		public void QueryAndPopulateFields()
 		{
