@@ -5,15 +5,15 @@
  */
 using System;
 using System.Windows.Forms;
+using SolreVan;
 
 namespace TortaDex
 {
-    public class 
-        AlberelDownLoaderMain
+    public class AlberelDownLoaderMain
     {
 
         private string[] FConsoleArgs;
-        private static int FSuccess = 0;
+        private static int FExitCode = 0;
         /// <summary>
         /// Set once the run has ended, so that Main starts no loop that no Exit would end.
         /// </summary>
@@ -22,20 +22,20 @@ namespace TortaDex
 
         public AlberelDownLoaderMain(string[] args)
         {
-            int fport = 3;
-            int baud = 19200;
-            string fscriptfilename = "DownloadScript.txt";
+            int port = 3;
+            int baud = TCommSettings.DefaultBaud;
+            string scriptFileName = "DownloadScript.txt";
 
             FConsoleArgs = args;
 
-            if (args.Length > 0) fscriptfilename = args[0]; // Script file name
+            if (args.Length > 0) scriptFileName = args[0]; // Script file name
             // The port and baud rate are parsed outside the try, so a non-numeric value throws
             // from the constructor rather than setting the failure code.
-            if (args.Length > 1) fport = Convert.ToInt32(args[1]);  // Port Number
+            if (args.Length > 1) port = Convert.ToInt32(args[1]);  // Port Number
             if (args.Length > 2) baud = Convert.ToInt32(args[2]);  // The Baud rate
             try
             {
-                FScriptEngine = new TScriptEngine(fscriptfilename, fport, baud);
+                FScriptEngine = new TScriptEngine(scriptFileName, port, baud);
                 FScriptEngine.OnFinished += new ParamLessDelegate(FScriptEngine_OnFinished);
                 // Only the first command is issued here; the loop in Main keeps the process alive
                 // until the engine raises OnFinished.
@@ -45,7 +45,7 @@ namespace TortaDex
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                FSuccess = -1;
+                FExitCode = -1;
             }
             // Reached only when starting the engine threw.
             FFinished = true;
@@ -54,8 +54,8 @@ namespace TortaDex
 
         void FScriptEngine_OnFinished()
         {
-            if (FScriptEngine.Success) FSuccess = 0;
-            else FSuccess = -1;
+            if (FScriptEngine.Success) FExitCode = 0;
+            else FExitCode = -1;
             FFinished = true;
             Application.Exit();
         }
@@ -71,9 +71,9 @@ namespace TortaDex
             // Application.Exit is called; an Exit called before the loop starts would be lost.
             if (!FFinished)
                 Application.Run();
-            // FSuccess is static, so Main can read the result set by the instance after the loop
+            // FExitCode is static, so Main can read the result set by the instance after the loop
             // ends.
-            return FSuccess;
+            return FExitCode;
         }
     }
 }
