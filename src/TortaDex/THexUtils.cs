@@ -31,7 +31,7 @@ namespace TortaDex
 		/// </summary>
 		private HexStatus FStatus;
 		private byte[] FImage;
-		private uint FextLinearAddr;  // default, should be configured by program
+		private uint FExtLinearAddr;  // default, should be configured by program
 		private uint FApplicationBase;
 		private int FImageEndIndex;
 
@@ -130,11 +130,11 @@ namespace TortaDex
 				switch (recordType) 
 				{
 					case HexRecordType.HEX_EXT_LINEAR_ADDR_RECORD:
-						FextLinearAddr = AsciiHexU16(lineBuf.Substring(9, 4));
+						FExtLinearAddr = AsciiHexU16(lineBuf.Substring(9, 4));
 						break;
 					case HexRecordType.HEX_DATA_RECORD:
-						// Convert FextLinearAddr + addr into physical address
-						physAddr = (FextLinearAddr << 16) + addr;
+						// Convert FExtLinearAddr + addr into physical address
+						physAddr = (FExtLinearAddr << 16) + addr;
 						physAddr &= PHYSICAL_ADDRESS_MASK;
 
 						if (physAddr >= FApplicationBase) 
@@ -218,15 +218,15 @@ namespace TortaDex
 
 			if(status == HexStatus.HEX_OK) 
 				if(!Uri.IsHexDigit(input)) 
-				status = HexStatus.HEX_RECORD_FORMAT_ERROR;
-			else 
-			{
-				input = char.ToUpper(input);
-				if(input <= '9') 
-					res = (byte)(input - '0');
+					status = HexStatus.HEX_RECORD_FORMAT_ERROR;
 				else 
-					res =(byte) ((input - 'A') + 10);
-			}
+				{
+					input = char.ToUpper(input);
+					if(input <= '9') 
+						res = (byte)(input - '0');
+					else 
+						res =(byte) ((input - 'A') + 10);
+				}
 			return(res);
 		}
 
@@ -257,7 +257,7 @@ namespace TortaDex
 			
 			j = 0;
 			i = 1;
-			compLine[j++]=(char)'#';
+			compLine[j++]='#';
 			while(i < line.Length) 
 			{
 				temp2 = ti2 = 0;
@@ -303,9 +303,9 @@ namespace TortaDex
 					b1 = (byte)(halfByte1 - '0');
 					b2 = (byte)(halfByte2 - '0');
 					// make into 8 bit values
-					compLine[j++] = ASCII_HEX[(int)(b1 & 0x0f)];
-					compLine[j++] = ASCII_HEX[(int)(b2 & 0x0f)];
-					compLine[j++] = ASCII_HEX[(int)((b1 >> 4 & 0x03) + (b2 >> 2 & 0x0c))];
+					compLine[j++] = ASCII_HEX[b1 & 0x0f];
+					compLine[j++] = ASCII_HEX[b2 & 0x0f];
+					compLine[j++] = ASCII_HEX[(b1 >> 4 & 0x03) + (b2 >> 2 & 0x0c)];
 				}
 			}
 			else 
