@@ -59,7 +59,7 @@ namespace TortaDex
 		/// </summary>
 		uint FAppBase = 0x120000;
 		public event ParamLessDelegate OnFinished; 
-		bool FexpectEcho = false;
+		bool FExpectEcho = false;
 		/// <summary>
 		/// Resend attempts allowed to each download, set by ~Retry.
 		/// </summary>
@@ -67,7 +67,7 @@ namespace TortaDex
 
 		/********************************************************************/
 		public TScriptEngine(String ScriptFileName, Int32 CommPortNumber)
-			: this(ScriptFileName, CommPortNumber, 19200) {
+			: this(ScriptFileName, CommPortNumber, TCommSettings.DefaultBaud) {
 		}
 
 
@@ -385,7 +385,7 @@ namespace TortaDex
 									FCommPort.OnRxLineEvent -= 
 										new TOnRxLineDelegate(
 										FCommPort_OnRxLineEvent);
-									FLoader.ExpectEcho = FexpectEcho;
+									FLoader.ExpectEcho = FExpectEcho;
 									FLoader.ErrorLimit = FErrorLimit;
 
 									if(tokens.Length > 2 && 
@@ -447,7 +447,7 @@ namespace TortaDex
 									break;
 
 								case TCommandIds.scExpectEcho:
-									FexpectEcho = true;
+									FExpectEcho = true;
 									DoNextCommand();
 									break;
 
@@ -656,7 +656,7 @@ namespace TortaDex
 				else
 				{
 					FCommPort.Open(
-						((FCommPort.Settings as TCommSettings).port), 19200);
+						((FCommPort.Settings as TCommSettings).port), TCommSettings.DefaultBaud);
 					Console.WriteLine("Autobaud failed.  Assuming 19200 baud rate");
 				}
 				FCommPort.OnRxLineEvent += new TOnRxLineDelegate(

@@ -85,10 +85,10 @@ namespace TortaDex {
 
 			FTimer = new System.Timers.Timer(2000);
 			FTimer.Elapsed +=  new System.Timers.ElapsedEventHandler(FTimer_Elapsed);
-			Form F = new Form();
+			Form syncForm = new Form();
 			// Need to evaluate Handle property in order to use SynchronizingObject property
-			IntPtr V = F.Handle;
-			FTimer.SynchronizingObject = F;
+			IntPtr handle = syncForm.Handle;
+			FTimer.SynchronizingObject = syncForm;
 			FLinesSentQueue = new System.Collections.Queue(2);  // A minimum of 2 record are outstanding at any time unless error occurs
 		}
 
